@@ -510,6 +510,9 @@ namespace DefenseSetup {
             // works.
             if (!string.Equals(actual, Release.Sha256, StringComparison.OrdinalIgnoreCase)) {
                 Log("校验失败，实际 " + actual);
+                // The state goes, so the retry downloads afresh instead of resuming into the same
+                // rejected file.
+                if (File.Exists(statePath)) File.Delete(statePath);
                 throw new Exception("文件校验失败，请重试");
             }
             Log("校验通过");

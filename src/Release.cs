@@ -11,7 +11,13 @@ namespace DefenseSetup {
         public const string FolderInZip = "防御命令_2026.12.03";
         public const string AppName = "\u9632\u5fa1\u547d\u4ee4";
 
-        public static readonly string[] Mirrors = new string[] {
+        /// <summary>
+        /// The environment variable DEFENSE_MIRRORS, when set, replaces these with its
+        /// space-separated URLs, one for each entry and in the same order.
+        /// </summary>
+        public static readonly string[] Mirrors = System.Environment.GetEnvironmentVariable("DEFENSE_MIRRORS") != null
+            ? System.Environment.GetEnvironmentVariable("DEFENSE_MIRRORS").Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries)
+            : new string[] {
             "https://mirror-accelerate.example/Defence-Order-v1.1.0.zip",
             "https://mirror-hk.example/Defence-Order-v1.1.0.zip"
         };

@@ -68,5 +68,82 @@ namespace DefenseSetup.Tests {
             Assert.True(File.Exists(started));
             Assert.True(form.IsDisposed);
         }
+
+        [Fact]
+        public void DownloadProbesTheMirrorsFetchesEveryChunkAndRejectsTheWrongHash() {
+            string start = Path.Combine(RepoDir(), "stubs/mirror/start.sh");
+            Assert.Equal(0, Run("sh", "\"" + start + "\""));
+            try {
+                ProcessStartInfo si = new ProcessStartInfo("mono", "\"" + typeof(MainForm).Assembly.Location + "\" --auto --no-launch --root \"" + root + "\" --threads 4");
+                si.UseShellExecute = false;
+                si.EnvironmentVariables["DEFENSE_MIRRORS"] = "http://127.0.0.1:9/x.zip http://127.0.0.1:18080/Defence-Order-v1.1.0.zip";
+                string log = "";
+                using (Process p = Process.Start(si)) {
+                    for (int i = 0; i < 1200 && log.IndexOf("错误: ") < 0; i++) { Thread.Sleep(250); log = InstallLog(); }
+                    Process.GetProcessById(p.Id).Kill();
+                    p.WaitForExit();
+                }
+                Assert.Contains("链路不可达: 加速链路", log);
+                Assert.Contains("链路可用: 香港直连", log);
+                Assert.Contains("开始下载：108 片", log);
+                Assert.Contains("校验失败", log);
+                Assert.Contains("错误: 文件校验失败", log);
+                Assert.False(File.Exists(Path.Combine(root, "download.state")));
+            } finally { Run("sh", "\"" + start + "\" stop"); }
+        }
+
+        void WritePart(long length, string doneList) {
+            Directory.CreateDirectory(root);
+            using (FileStream fs = new FileStream(Path.Combine(root, "package.zip.part"), FileMode.Create)) fs.SetLength(length);
+            File.WriteAllText(Path.Combine(root, "download.state"), "version=1.1.0\ndone=" + doneList + "\n");
+        }
+
+        [Fact]
+        public void ResumeCountsOnlyGoodDistinctChunksOfAFullSizePartFile() {
+            Open();
+            WritePart(Release.Size, "0,5,5,107,108,-1,x,,3");
+            Call("Prepare");
+            Assert.Contains("断点续传：已完成 4/108 片", InstallLog());
+        }
+
+        [Fact]
+        public void PartFileOfAnotherLengthDiscardsTheMapAndStartsOver() {
+            Open();
+            WritePart(1000, "0,1,2");
+            Call("Prepare");
+            Assert.DoesNotContain("断点续传", InstallLog());
+            Assert.Contains("开始下载：108 片", InstallLog());
+            Assert.Equal(Release.Size, new FileInfo(Path.Combine(root, "package.zip.part")).Length);
+        }
+
+        void WriteZip(params string[] entries) {
+            Directory.CreateDirectory(root);
+            using (ZipArchive zip = new ZipArchive(File.Create(Path.Combine(root, "package.zip")), ZipArchiveMode.Create))
+                foreach (string e in entries)
+                    using (StreamWriter w = new StreamWriter(zip.CreateEntry(e).Open())) w.Write(e);
+        }
+
+        [Fact]
+        public void ExtractReplacesTheGameFolderWithTheArchivesTopFolder() {
+            string game = Path.Combine(root, "game");
+            Directory.CreateDirectory(game);
+            File.WriteAllText(Path.Combine(game, "old.txt"), "old");
+            WriteZip(Release.FolderInZip + "/" + Release.EntryExe, Release.FolderInZip + "/data/level.txt");
+            Open();
+            Call("Extract");
+            Assert.True(File.Exists(Path.Combine(game, Release.EntryExe)));
+            Assert.True(File.Exists(Path.Combine(game, "data/level.txt")));
+            Assert.False(File.Exists(Path.Combine(game, "old.txt")));
+            Assert.False(Directory.Exists(Path.Combine(root, "_unpack")));
+        }
+
+        [Fact]
+        public void ExtractWithoutTheTopFolderOrTheExeWarns() {
+            WriteZip("readme.txt");
+            Open();
+            Call("Extract");
+            Assert.True(File.Exists(Path.Combine(root, "game/readme.txt")));
+            Assert.Contains("警告: 主程序缺失", InstallLog());
+        }
     }
 }
