@@ -36,8 +36,8 @@ namespace DefenseSetup.Tests {
             }
         }
 
-        void Open() {
-            form = new MainForm(false, true, root, 0);
+        void Open(bool noLaunch) {
+            form = new MainForm(false, noLaunch, root, 0);
             form.Show();
             Application.DoEvents();
         }
@@ -57,9 +57,7 @@ namespace DefenseSetup.Tests {
             string game = Path.Combine(root, "game");
             Directory.CreateDirectory(game);
             File.Copy(Path.Combine(RepoDir(), "stubs/game/" + Release.EntryExe), Path.Combine(game, Release.EntryExe));
-            form = new MainForm(false, false, root, 0);
-            form.Show();
-            Application.DoEvents();
+            Open(false);
             Button main = (Button)typeof(MainForm).GetField("btnMain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             Assert.Equal("启动游戏", main.Text);
             main.PerformClick();
@@ -86,7 +84,7 @@ namespace DefenseSetup.Tests {
                 Assert.Contains("链路不可达: 加速链路", log);
                 Assert.Contains("链路可用: 香港直连", log);
                 Assert.Contains("开始下载：108 片", log);
-                Assert.Contains("校验失败", log);
+                Assert.Contains("校验失败，实际 ", log);
                 Assert.Contains("错误: 文件校验失败", log);
                 Assert.False(File.Exists(Path.Combine(root, "download.state")));
             } finally { Run("sh", "\"" + start + "\" stop"); }
@@ -100,7 +98,7 @@ namespace DefenseSetup.Tests {
 
         [Fact]
         public void ResumeCountsOnlyGoodDistinctChunksOfAFullSizePartFile() {
-            Open();
+            Open(true);
             WritePart(Release.Size, "0,5,5,107,108,-1,x,,3");
             Call("Prepare");
             Assert.Contains("断点续传：已完成 4/108 片", InstallLog());
@@ -108,7 +106,7 @@ namespace DefenseSetup.Tests {
 
         [Fact]
         public void PartFileOfAnotherLengthDiscardsTheMapAndStartsOver() {
-            Open();
+            Open(true);
             WritePart(1000, "0,1,2");
             Call("Prepare");
             Assert.DoesNotContain("断点续传", InstallLog());
@@ -129,7 +127,7 @@ namespace DefenseSetup.Tests {
             Directory.CreateDirectory(game);
             File.WriteAllText(Path.Combine(game, "old.txt"), "old");
             WriteZip(Release.FolderInZip + "/" + Release.EntryExe, Release.FolderInZip + "/data/level.txt");
-            Open();
+            Open(true);
             Call("Extract");
             Assert.True(File.Exists(Path.Combine(game, Release.EntryExe)));
             Assert.True(File.Exists(Path.Combine(game, "data/level.txt")));
@@ -140,7 +138,7 @@ namespace DefenseSetup.Tests {
         [Fact]
         public void ExtractWithoutTheTopFolderOrTheExeWarns() {
             WriteZip("readme.txt");
-            Open();
+            Open(true);
             Call("Extract");
             Assert.True(File.Exists(Path.Combine(root, "game/readme.txt")));
             Assert.Contains("警告: 主程序缺失", InstallLog());
