@@ -445,7 +445,7 @@ namespace DefenseSetup {
                             // Rewinds the shared cursor so the failed chunk is handed out again
                             // next. It may also re-offer chunks between idx and the old cursor,
                             // but workers skip any that done[] already marks.
-                            if (nextChunk > idx) nextChunk = idx - 1;
+                            if (nextChunk >= idx) nextChunk = idx - 1;
                         }
                         // The back-off grows with the shared count. For example, 9 failures give
                         // 500 + 9 × 300 = 3200 ms.

@@ -15,9 +15,12 @@ namespace DefenseSetup.Tests {
     public class InstallerTests : IDisposable {
         readonly string root = Path.Combine(Path.GetTempPath(), "defense-test-" + Guid.NewGuid().ToString("N"));
         MainForm form;
+        bool mirrorStarted;
+        Exception downloadError;
 
         public void Dispose() {
             if (form != null && !form.IsDisposed) form.Dispose();
+            if (mirrorStarted) Run("sh", "\"" + Path.Combine(RepoDir(), "stubs/mirror/start.sh") + "\" stop");
             if (Directory.Exists(root)) Directory.Delete(root, true);
         }
 
@@ -45,6 +48,10 @@ namespace DefenseSetup.Tests {
         void Call(string method) {
             try { typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null); }
             catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        static FieldInfo Field(string name) {
+            return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
         }
 
         string InstallLog() {
@@ -112,6 +119,37 @@ namespace DefenseSetup.Tests {
             Assert.DoesNotContain("断点续传", InstallLog());
             Assert.Contains("开始下载：108 片", InstallLog());
             Assert.Equal(Release.Size, new FileInfo(Path.Combine(root, "package.zip.part")).Length);
+        }
+
+        const string GoodMirror = "http://127.0.0.1:18080/Defence-Order-v1.1.0.zip";
+
+        /// <summary>
+        /// Starts the stand-in mirror and Download() on a thread of its own, with every chunk but the
+        /// last one done; what Download() throws lands in downloadError.
+        /// </summary>
+        Thread DownloadLastChunk(string from, bool paused) {
+            Assert.Equal(0, Run("sh", "\"" + Path.Combine(RepoDir(), "stubs/mirror/start.sh") + "\""));
+            mirrorStarted = true;
+            Open(true);
+            string[] done = new string[107];
+            for (int i = 0; i < done.Length; i++) done[i] = i.ToString();
+            WritePart(Release.Size, string.Join(",", done));
+            Call("Prepare");
+            Field("mirror").SetValue(form, from);
+            Field("pauseRequested").SetValue(form, paused);
+            Thread t = new Thread(delegate() { try { Call("Download"); } catch (Exception ex) { downloadError = ex; } });
+            t.Start();
+            return t;
+        }
+
+        [Fact]
+        public void AChunkThatFailsWithNoOtherWorkerPastItIsHandedOutAgain() {
+            Thread t = DownloadLastChunk("http://127.0.0.1:9/x.zip", false);
+            while (t.IsAlive && (int)Field("chunkFail").GetValue(form) == 0) Thread.Sleep(20);
+            Field("mirror").SetValue(form, GoodMirror);
+            t.Join();
+            Assert.Null(downloadError);
+            Assert.Equal(108, (int)Field("doneChunks").GetValue(form));
         }
 
         void WriteZip(params string[] entries) {
