@@ -365,12 +365,12 @@ namespace DefenseSetup {
                 long lastObserved = -1;
                 int stuck = 0;
                 while (!finished) {
-                    // The watchdog samples every 5 s. After 18 unchanged samples (90 s) it stops
-                    // all workers through cancelRequested.
+                    // The watchdog samples every 5 s. After 18 unchanged samples (90 s) outside a
+                    // pause it stops all workers through cancelRequested.
                     Thread.Sleep(5000);
                     if (finished) return;
                     long now = Interlocked.Read(ref doneBytes);
-                    if (now == lastObserved) {
+                    if (now == lastObserved && !pauseRequested) {
                         stuck += 5;
                         if (stuck >= 90) {
                             hardFail = true; cancelRequested = true;

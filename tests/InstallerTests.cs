@@ -152,6 +152,16 @@ namespace DefenseSetup.Tests {
             Assert.Equal(108, (int)Field("doneChunks").GetValue(form));
         }
 
+        [Fact]
+        public void APauseLongerThanTheStallLimitIsNoStallAndTheDownloadGoesOnAfterIt() {
+            Thread t = DownloadLastChunk(GoodMirror, true);
+            Assert.False(t.Join(100000));
+            Field("pauseRequested").SetValue(form, false);
+            t.Join();
+            Assert.Null(downloadError);
+            Assert.Equal(108, (int)Field("doneChunks").GetValue(form));
+        }
+
         void WriteZip(params string[] entries) {
             Directory.CreateDirectory(root);
             using (ZipArchive zip = new ZipArchive(File.Create(Path.Combine(root, "package.zip")), ZipArchiveMode.Create))
