@@ -65,7 +65,7 @@ namespace DefenseSetup.Tests {
             Directory.CreateDirectory(game);
             File.Copy(Path.Combine(RepoDir(), "stubs/game/" + Release.EntryExe), Path.Combine(game, Release.EntryExe));
             Open(false);
-            Button main = (Button)typeof(MainForm).GetField("btnMain", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            Button main = (Button)Field("btnMain").GetValue(form);
             Assert.Equal("启动游戏", main.Text);
             main.PerformClick();
             string started = Path.Combine(game, "started.txt");
