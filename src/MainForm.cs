@@ -85,7 +85,7 @@ namespace DefenseSetup {
             pnlBarFill.Location = new Point(0, 0); pnlBarFill.Size = new Size(0, 8);
             pnlBarBack.Controls.Add(pnlBarFill);
 
-            lblPct = MakeSmall(24, 100, 120); lblSpeed = MakeSmall(150, 100, 240); lblEta = MakeSmall(400, 100, 196);
+            lblPct = MakeSmallLabel(24, 100, 120); lblSpeed = MakeSmallLabel(150, 100, 240); lblEta = MakeSmallLabel(400, 100, 196);
             lblPct.Text = "0%"; lblSpeed.Text = "速度 --"; lblEta.Text = "--";
 
             txtLog = new TextBox();
@@ -122,7 +122,7 @@ namespace DefenseSetup {
             uiTimer.Start();
         }
 
-        Label MakeSmall(int x, int y, int w) {
+        Label MakeSmallLabel(int x, int y, int w) {
             Label l = new Label(); l.AutoSize = false; l.Size = new Size(w, 20);
             l.Location = new Point(x, y);
             l.ForeColor = Color.FromArgb(170, 165, 150);
