@@ -66,7 +66,7 @@ namespace DefenseSetup {
             Font = new Font("Microsoft YaHei UI", 9f);
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
 
-            lblTitle = new Label(); lblTitle.Text = "防御命令  1.1.0";
+            lblTitle = new Label(); lblTitle.Text = "防御命令  " + Release.Version;
             lblTitle.Font = new Font("Microsoft YaHei UI", 15f, FontStyle.Bold);
             lblTitle.ForeColor = Color.FromArgb(233, 225, 206);
             lblTitle.AutoSize = true; lblTitle.Location = new Point(24, 22);
@@ -263,7 +263,7 @@ namespace DefenseSetup {
                         // Each mirror gets up to 3 tries, with 900 ms between them. Only the last
                         // failure is logged.
                         if (attempt == 2) Log("链路不可达: " + Release.MirrorName[i] + " (" + ex.Message + ")");
-                        else System.Threading.Thread.Sleep(900);
+                        else Thread.Sleep(900);
                     }
                 }
                 // Probing stops at the first good mirror. The rest go untested into the fallback
@@ -496,7 +496,7 @@ namespace DefenseSetup {
         // ---------- verify ----------
         void Verify() {
             lblStatus.BeginInvoke((MethodInvoker)delegate { lblStatus.Text = "校验文件完整性…"; });
-            Log("开始 " + "SHA-256 校验");
+            Log("开始 SHA-256 校验");
             string actual;
             using (FileStream fs = new FileStream(partPath, FileMode.Open, FileAccess.Read)) {
                 using (SHA256 sha = SHA256.Create()) {
