@@ -20,7 +20,7 @@ namespace DefenseSetup.Tests {
 
         public void Dispose() {
             if (form != null && !form.IsDisposed) form.Dispose();
-            if (mirrorStarted) Run("sh", "\"" + Path.Combine(RepoDir(), "stubs/mirror/start.sh") + "\" stop");
+            if (mirrorStarted) Run("sh", "\"" + MirrorScript() + "\" stop");
             if (Directory.Exists(root)) Directory.Delete(root, true);
         }
 
@@ -28,6 +28,14 @@ namespace DefenseSetup.Tests {
             string d = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
             return d;
+        }
+
+        static string MirrorScript() { return Path.Combine(RepoDir(), "stubs/mirror/start.sh"); }
+
+        /// <summary>Starts the stand-in mirror; Dispose stops it.</summary>
+        void StartMirror() {
+            Assert.Equal(0, Run("sh", "\"" + MirrorScript() + "\""));
+            mirrorStarted = true;
         }
 
         static int Run(string file, string args) {
@@ -76,25 +84,22 @@ namespace DefenseSetup.Tests {
 
         [Fact]
         public void DownloadProbesTheMirrorsFetchesEveryChunkAndRejectsTheWrongHash() {
-            string start = Path.Combine(RepoDir(), "stubs/mirror/start.sh");
-            Assert.Equal(0, Run("sh", "\"" + start + "\""));
-            try {
-                ProcessStartInfo si = new ProcessStartInfo("mono", "\"" + typeof(MainForm).Assembly.Location + "\" --auto --no-launch --root \"" + root + "\" --threads 4");
-                si.UseShellExecute = false;
-                si.EnvironmentVariables["DEFENSE_MIRRORS"] = "http://127.0.0.1:9/x.zip http://127.0.0.1:18080/Defence-Order-v1.1.0.zip";
-                string log = "";
-                using (Process p = Process.Start(si)) {
-                    for (int i = 0; i < 1200 && log.IndexOf("错误: ") < 0; i++) { Thread.Sleep(250); log = InstallLog(); }
-                    Process.GetProcessById(p.Id).Kill();
-                    p.WaitForExit();
-                }
-                Assert.Contains("链路不可达: 加速链路", log);
-                Assert.Contains("链路可用: 香港直连", log);
-                Assert.Contains("开始下载：108 片", log);
-                Assert.Contains("校验失败，实际 ", log);
-                Assert.Contains("错误: 文件校验失败", log);
-                Assert.False(File.Exists(Path.Combine(root, "download.state")));
-            } finally { Run("sh", "\"" + start + "\" stop"); }
+            StartMirror();
+            ProcessStartInfo si = new ProcessStartInfo("mono", "\"" + typeof(MainForm).Assembly.Location + "\" --auto --no-launch --root \"" + root + "\" --threads 4");
+            si.UseShellExecute = false;
+            si.EnvironmentVariables["DEFENSE_MIRRORS"] = "http://127.0.0.1:9/x.zip " + GoodMirror;
+            string log = "";
+            using (Process p = Process.Start(si)) {
+                for (int i = 0; i < 1200 && log.IndexOf("错误: ") < 0; i++) { Thread.Sleep(250); log = InstallLog(); }
+                Process.GetProcessById(p.Id).Kill();
+                p.WaitForExit();
+            }
+            Assert.Contains("链路不可达: 加速链路", log);
+            Assert.Contains("链路可用: 香港直连", log);
+            Assert.Contains("开始下载：108 片", log);
+            Assert.Contains("校验失败，实际 ", log);
+            Assert.Contains("错误: 文件校验失败", log);
+            Assert.False(File.Exists(Path.Combine(root, "download.state")));
         }
 
         void WritePart(long length, string doneList) {
@@ -128,8 +133,7 @@ namespace DefenseSetup.Tests {
         /// last one done; what Download() throws lands in downloadError.
         /// </summary>
         Thread DownloadLastChunk(string from, bool paused) {
-            Assert.Equal(0, Run("sh", "\"" + Path.Combine(RepoDir(), "stubs/mirror/start.sh") + "\""));
-            mirrorStarted = true;
+            StartMirror();
             Open(true);
             string[] done = new string[107];
             for (int i = 0; i < done.Length; i++) done[i] = i.ToString();
